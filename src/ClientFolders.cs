@@ -11,10 +11,10 @@ namespace BRITENEX
         public static void Copy(string sourceRoot, string targetRoot, string settingsFolder = null)
         {
             settingsFolder = settingsFolder ?? Settings.Folder;
-            // Both paths end with exactly one backslash, so the prefix tests below cannot match a
+            // Both paths end with exactly one separator, so the prefix tests below cannot match a
             // sibling such as "C:\A" against "C:\AB".
-            string source = Path.GetFullPath(sourceRoot).TrimEnd('\\') + "\\";
-            string destination = Path.GetFullPath(targetRoot).TrimEnd('\\') + "\\";
+            string source = Path.GetFullPath(sourceRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string destination = Path.GetFullPath(targetRoot).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             // The target may not equal, sit inside, or contain the source, or the copy would walk
             // into its own output.
             if (source.Equals(destination, StringComparison.OrdinalIgnoreCase)
@@ -48,7 +48,7 @@ namespace BRITENEX
                     locks.Add(new FileStream(lockPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.None));
                     Updater.Recover(folder);
                 }
-                foreach (string id in present) CopyTree(Path.Combine(source, id), Path.Combine(work, id), Path.Combine(source, id, PlayerStats.Relative(id)), id, settingsFolder);
+                foreach (string id in present) CopyTree(Path.Combine(source, id), Path.Combine(work, id), Path.GetFullPath(Path.Combine(source, id, PlayerStats.Relative(id))), id, settingsFolder);
                 foreach (string id in present)
                 {
                     Directory.Move(Path.Combine(work, id), Path.Combine(destination, id));
