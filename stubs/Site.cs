@@ -105,8 +105,9 @@ namespace BRITENEX
 
         static string Store(string site, string file)
         {
-            string hash = Updater.Hash(file);
-            Write(Path.Combine(site, "launcher", "objects", hash), File.ReadAllBytes(file));
+            byte[] bytes = File.ReadAllBytes(file);
+            string hash = Updater.Hash(bytes);
+            Write(Path.Combine(site, "launcher", "objects", hash), bytes);
             return hash;
         }
 

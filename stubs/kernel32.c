@@ -25,11 +25,6 @@ int GlobalMemoryStatusEx(memory_status *status) {
     if (sysinfo(&info) != 0) return 0;
     status->total = (uint64_t)info.totalram * info.mem_unit;
     status->available = (uint64_t)info.freeram * info.mem_unit;
-    status->load = (uint32_t)(100 - status->available * 100 / status->total);
-    status->page_total = status->total + (uint64_t)info.totalswap * info.mem_unit;
-    status->page_available = status->available + (uint64_t)info.freeswap * info.mem_unit;
-    status->virtual_total = status->total;
-    status->virtual_available = status->available;
     return 1;
 }
 
