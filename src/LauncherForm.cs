@@ -29,7 +29,7 @@ public class LauncherForm : Form {
  public LauncherForm(Settings value,bool preview=false){settings=value;Text="BRITENEX Launcher";ClientSize=new Size(900,590);FormBorderStyle=FormBorderStyle.FixedSingle;MaximizeBox=false;StartPosition=FormStartPosition.CenterScreen;BackColor=BackgroundColor;ForeColor=TextColor;Font=new Font("Segoe UI",10);AutoScaleMode=AutoScaleMode.Dpi;
  using(var i=typeof(LauncherForm).Assembly.GetManifestResourceStream("owl.ico"))if(i!=null)Icon=new Icon(i);
  var panel=new Panel{Dock=DockStyle.Left,Width=244,BackColor=PanelColor};Controls.Add(panel);
- var owl=new PictureBox{Location=new Point(33,12),Size=new Size(178,132),SizeMode=PictureBoxSizeMode.Zoom,TabStop=false};using(var s=typeof(LauncherForm).Assembly.GetManifestResourceStream("owl.png"))owl.Image=Image.FromStream(s);panel.Controls.Add(owl);
+ var owl=new PictureBox{Location=new Point(33,12),Size=new Size(178,132),SizeMode=PictureBoxSizeMode.Zoom,TabStop=false};using(var s=typeof(LauncherForm).Assembly.GetManifestResourceStream("owl.png"))if(s!=null)using(var i=Image.FromStream(s))owl.Image=new Bitmap(i);panel.Controls.Add(owl);
  LabelAt(panel,"NIGHT OWL",24,145,210,25,11,TextColor);LabelAt(panel,"Выбери свой мир",24,173,210,24,10,MutedColor);
  beta=ServerChoice(panel,"BETA 1.7.3\nКлассический\nMinecraft",228);industrial=ServerChoice(panel,"INDUSTRIAL 1.4.7\nМоды, заводы\nи технологии",340);
  launcherUpdate=ButtonAt(panel,"Проверить лаунчер",18,464,208,54,false);launcherUpdate.Font=new Font("Segoe UI",9);launcherUpdate.Click+=async delegate{if(availableLauncher==null)await CheckLauncher(true);else await InstallLauncher();};
