@@ -65,7 +65,7 @@ namespace BRITENEX
             }
             finally
             {
-                foreach (FileStream readWriteLock in locks) readWriteLock.Dispose();
+                foreach (FileStream clientLock in locks) clientLock.Dispose();
                 // Links are checked again before the recursive delete.
                 if (Directory.Exists(work)) { CheckTree(work); Directory.Delete(work, true); }
             }

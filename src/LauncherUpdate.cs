@@ -12,7 +12,7 @@ namespace BRITENEX {
         public static Version Current { get { return typeof(LauncherUpdate).Assembly.GetName().Version; } }
         public static void Validate(LauncherRelease release) {
             Version v;
-            if (release == null || !System.Version.TryParse(release.version, out v) || v.Build < 0 || v.Revision < 0 || v.Major < 1 ||
+            if (release == null || !Version.TryParse(release.version, out v) || v.Build < 0 || v.Revision < 0 || v.Major < 1 ||
                 !Updater.IsHash(release.sha256) || release.size < 1024 || release.size > 32 * 1024 * 1024)
                 throw new InvalidDataException("Некорректное описание обновления лаунчера.");
         }
@@ -30,8 +30,7 @@ namespace BRITENEX {
             if (info.Length != release.size || Updater.Hash(path) != release.sha256) throw new InvalidDataException("Файл обновления лаунчера не прошёл проверку SHA-256.");
             // The assembly version inside the EXE must equal the signed version; matching size and
             // hash alone would not tie the file to that version string.
-            var exact = AssemblyName.GetAssemblyName(path).Version;
-            if (exact != new Version(release.version)) throw new InvalidDataException("Версия EXE отличается от подписанного описания.");
+            if (AssemblyName.GetAssemblyName(path).Version != new Version(release.version)) throw new InvalidDataException("Версия EXE отличается от подписанного описания.");
         }
         public static async Task<string> Prepare(ITransport web, string folder, string publicKey, string cache, Version current, Action<int> report, CancellationToken token) {
             // Проверяем поставщика полным каталогом, но загружаем только подписанный launcher из него.

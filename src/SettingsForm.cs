@@ -34,11 +34,11 @@ namespace BRITENEX
 
             LauncherForm.LabelAt(this, "Настройки лаунчера", 24, 20, 490, 35, 19f, ForeColor);
             var status = new MemoryStatus();
-            int astraMax = 8192;
+            int maxMemory = 8192;
             // Memory is the installed RAM in MB minus 2048 for Windows, rounded down to a multiple
             // of 256 and clamped to 512–8192. For example, 16 GB gives 16384 - 2048 = 14336, which
             // is capped at 8192, and 3 GB gives 1024. If the call fails, the cap stays at 8192.
-            if (GlobalMemoryStatusEx(status)) astraMax = Math.Max(512, Math.Min(8192, ((int)(status.Total / 1048576UL) - 2048) / 256 * 256));
+            if (GlobalMemoryStatusEx(status)) maxMemory = Math.Max(512, Math.Min(8192, ((int)(status.Total / 1048576UL) - 2048) / 256 * 256));
             var amount = LauncherForm.LabelAt(this, "", 24, 76, 490, 25, 11f, ForeColor);
             // Slider steps are 256 MB each, so step 2 is the 512 MB floor. Maximum is kept at
             // least 2 so it never drops below Minimum, and the saved value is clamped into that
@@ -46,9 +46,9 @@ namespace BRITENEX
             memory = new TrackBar
             {
                 Location = new System.Drawing.Point(18, 106), Size = new System.Drawing.Size(500, 45),
-                Minimum = 2, Maximum = Math.Max(2, astraMax / 256), TickFrequency = 2,
+                Minimum = 2, Maximum = Math.Max(2, maxMemory / 256), TickFrequency = 2,
                 SmallChange = 1, LargeChange = 2,
-                Value = Math.Max(2, Math.Min(astraMax / 256, settings.MemoryMB / 256))
+                Value = Math.Max(2, Math.Min(maxMemory / 256, settings.MemoryMB / 256))
             };
             Controls.Add(memory);
             // The label text is derived from the slider alone, so it must be refreshed once now

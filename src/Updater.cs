@@ -177,10 +177,10 @@ namespace BRITENEX {
                     missing.Add(file);
                 progress.Report(new UpdateProgress { Message = "Проверяем файлы: " + (++done) + " / " + manifest.files.Count, Done = done, Total = manifest.files.Count });
             }
-            HashSet<string> current_paths = new HashSet<string>(manifest.files.Select(f => f.path), StringComparer.OrdinalIgnoreCase);
+            HashSet<string> listedPaths = new HashSet<string>(manifest.files.Select(f => f.path), StringComparer.OrdinalIgnoreCase);
             // Only managed, non-seed files from the previously installed manifest that are no
             // longer listed and still exist on disk are removed.
-            List<FileEntry> removed = current == null ? new List<FileEntry>() : current.files.Where(f => f.mode == "managed" && !Seed(f.path) && !current_paths.Contains(f.path) && File.Exists(SafePath(root, f.path))).ToList();
+            List<FileEntry> removed = current == null ? new List<FileEntry>() : current.files.Where(f => f.mode == "managed" && !Seed(f.path) && !listedPaths.Contains(f.path) && File.Exists(SafePath(root, f.path))).ToList();
             string work = Path.Combine(root, ".britenex-work"); string stage = Path.Combine(work, "stage"), backup = Path.Combine(work, "backup");
             Directory.CreateDirectory(stage);
             long total = missing.Sum(f => f.size), complete = 0;
