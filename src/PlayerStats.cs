@@ -42,8 +42,8 @@ namespace BRITENEX {
             // The buffer must start with the mount-point tag and hold at least the 16-byte header;
             // any other reparse kind is refused rather than interpreted.
             if (returned < 16 || BitConverter.ToUInt32(buffer, 0) != MountPoint) throw new IOException("Неизвестная ссылка статистики.");
-            // Offsets are taken relative to the path buffer, which begins at byte 16, so the substitute
-            // name is read from 16 + offset.
+            // Offsets are taken relative to the path buffer, which begins at byte 16, so the
+            // substitute name is read from 16 + offset.
             int substituteOffset = BitConverter.ToUInt16(buffer, 8), substituteLength = BitConverter.ToUInt16(buffer, 10);
             if (16 + substituteOffset + substituteLength > returned) throw new IOException("Повреждённая ссылка статистики.");
             string target = Encoding.Unicode.GetString(buffer, 16 + substituteOffset, substituteLength);
